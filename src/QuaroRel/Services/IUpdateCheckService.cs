@@ -1,3 +1,5 @@
+using QuaroRel.Models;
+
 namespace QuaroRel.Services;
 
 /// <summary>
