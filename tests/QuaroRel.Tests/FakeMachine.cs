@@ -1,0 +1,82 @@
+using QuaroRel.Models;
+using QuaroRel.Services;
+
+namespace QuaroRel.Tests;
+
+/// <summary>The tests' own Windows: one double for every port that reaches the machine.</summary>
+internal sealed class FakeMachine : IUninstallRegistrySource, IUninstallCommandProbe, IUninstallProcessLauncher,
+    IRelatedProcessWaiter, IPendingRebootDetector, ISystemProtectionProbe, IRestorePointCreator
+{
+    public List<UninstallRegistryEntry> Registry { get; } = [];
+    public HashSet<string> Files { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public bool Elevated { get; set; } = true;
+    public bool ProtectionOn { get; set; } = true;
+    public string? RestorePointError { get; set; }
+    public List<string> RestorePoints { get; } = [];
+    public List<UninstallCommand> Launched { get; } = [];
+    public string? LaunchError { get; set; }
+    public int ExitCode { get; set; }
+    /// <summary>What the uninstaller does to the registry: by default it removes its own entry.</summary>
+    public bool UninstallerRemovesEntry { get; set; } = true;
+
+    public static UninstallRegistryEntry Entry(string key, params (string Name, object? Value)[] values) =>
+        new("HKLM", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", key, values.ToDictionary(v => v.Name, v => v.Value));
+
+    /// <summary>A program with an existing uninstaller in its own folder.</summary>
+    public UninstallRegistryEntry AddProgram(string key, string name)
+    {
+        var exe = $@"C:\Program Files\{name}\uninstall.exe";
+        Files.Add(exe);
+        var entry = Entry(key, ("DisplayName", name), ("Publisher", "Acme Labs"), ("DisplayVersion", "1.0"),
+            ("InstallLocation", $@"C:\Program Files\{name}"), ("UninstallString", $"\"{exe}\" /S"));
+        Registry.Add(entry);
+        return entry;
+    }
+
+    public IReadOnlyList<UninstallRegistryEntry> Enumerate() => Registry.ToList();
+
+    public bool FileExists(string path) => Files.Contains(path);
+
+    public UninstallProcessLaunchResult Launch(UninstallCommand command)
+    {
+        if (LaunchError is not null)
+        {
+            return new UninstallProcessLaunchResult(false, null, LaunchError);
+        }
+
+        Launched.Add(command);
+        return new UninstallProcessLaunchResult(true, new Process(this, command));
+    }
+
+    public Task WaitAsync(IUninstallProcessHandle process, UninstallCommand command, CancellationToken cancellationToken) => Task.CompletedTask;
+
+    public bool HasPendingFileRenameOperations() => false;
+
+    public SystemProtectionState Detect() => new(ProtectionOn);
+
+    public bool IsProcessElevated() => Elevated;
+
+    public RestorePointCreationResult Create(string description)
+    {
+        RestorePoints.Add(description);
+        return new RestorePointCreationResult(RestorePointError is null, RestorePointError);
+    }
+
+    private sealed class Process(FakeMachine machine, UninstallCommand command) : IUninstallProcessHandle
+    {
+        public int Id => 42;
+        public int? ExitCode { get; private set; }
+
+        public Task WaitForExitAsync(CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (machine.UninstallerRemovesEntry)
+            {
+                machine.Registry.RemoveAll(e => command.FileName.Contains(e.Values["DisplayName"]!.ToString()!));
+            }
+
+            ExitCode = machine.ExitCode;
+            return Task.CompletedTask;
+        }
+    }
+}
