@@ -5,8 +5,11 @@ namespace QuaroRel.Tests;
 
 /// <summary>The tests' own Windows: one double for every port that reaches the machine.</summary>
 internal sealed class FakeMachine : IUninstallRegistrySource, IUninstallCommandProbe, IUninstallProcessLauncher,
-    IRelatedProcessWaiter, IPendingRebootDetector, ISystemProtectionProbe, IRestorePointCreator
+    IRelatedProcessWaiter, IPendingRebootDetector, ISystemProtectionProbe, IRestorePointCreator, IWindowsAppsSource, IStartupAppsSource
 {
+    public List<WindowsPackageSnapshot> Packages { get; } = [];
+    public List<StartupRegistration> Startup { get; } = [];
+
     public List<UninstallRegistryEntry> Registry { get; } = [];
     public HashSet<string> Files { get; } = new(StringComparer.OrdinalIgnoreCase);
     public bool Elevated { get; set; } = true;
@@ -60,6 +63,20 @@ internal sealed class FakeMachine : IUninstallRegistrySource, IUninstallCommandP
     {
         RestorePoints.Add(description);
         return new RestorePointCreationResult(RestorePointError is null, RestorePointError);
+    }
+
+    IReadOnlyList<WindowsPackageSnapshot> IWindowsAppsSource.Enumerate() => Packages.ToList();
+
+    public Task<WindowsPackageRemovalResult> RemoveAsync(string packageFullName, CancellationToken cancellationToken = default) =>
+        Task.FromResult(new WindowsPackageRemovalResult(Packages.RemoveAll(p => p.FullName == packageFullName) == 1));
+
+    IReadOnlyList<StartupRegistration> IStartupAppsSource.Enumerate() => Startup.ToList();
+
+    public OperationResult SetEnabled(string id, bool enabled)
+    {
+        var index = Startup.FindIndex(s => s.Id == id);
+        Startup[index] = Startup[index] with { IsEnabled = enabled };
+        return new OperationResult(true, enabled ? "Enabled." : "Disabled.");
     }
 
     private sealed class Process(FakeMachine machine, UninstallCommand command) : IUninstallProcessHandle
