@@ -5,8 +5,13 @@ namespace QuaroRel.Tests;
 
 /// <summary>The tests' own Windows: one double for every port that reaches the machine.</summary>
 internal sealed class FakeMachine : IUninstallRegistrySource, IUninstallCommandProbe, IUninstallProcessLauncher,
-    IRelatedProcessWaiter, IPendingRebootDetector, ISystemProtectionProbe, IRestorePointCreator, IWindowsAppsSource, IStartupAppsSource
+    IRelatedProcessWaiter, IPendingRebootDetector, ISystemProtectionProbe, IRestorePointCreator, IWindowsAppsSource, IStartupAppsSource,
+    ILeftoverSnapshotSource, ILeftoverRemover, IUserPrompt, IShellLauncher
 {
+    public LeftoverSnapshot Snapshot { get; set; } = new();
+    public List<LeftoverCandidate> Removed { get; } = [];
+    public List<string> Opened { get; } = [];
+
     public List<WindowsPackageSnapshot> Packages { get; } = [];
     public List<StartupRegistration> Startup { get; } = [];
 
@@ -78,6 +83,20 @@ internal sealed class FakeMachine : IUninstallRegistrySource, IUninstallCommandP
         Startup[index] = Startup[index] with { IsEnabled = enabled };
         return new OperationResult(true, enabled ? "Enabled." : "Disabled.");
     }
+
+    public LeftoverSnapshot Capture(LeftoverScanRequest request) => Snapshot;
+
+    public OperationResult Remove(LeftoverCandidate candidate)
+    {
+        Removed.Add(candidate);
+        return new OperationResult(true, "Removed.");
+    }
+
+    public bool Confirm(string title, string message, bool danger = false) => true;
+
+    public void Inform(string title, string message) { }
+
+    public void Open(string target) => Opened.Add(target);
 
     private sealed class Process(FakeMachine machine, UninstallCommand command) : IUninstallProcessHandle
     {
