@@ -12,7 +12,7 @@ internal static class Shortcuts
 {
     private static readonly Type? ShellType = Type.GetTypeFromProgID("WScript.Shell");
 
-    /// <summary>The target of a .lnk file; null when it has none that the shell can tell (such as an advertised shortcut).</summary>
+    /// <summary>Null when the shell tells none, as for an advertised shortcut.</summary>
     public static string? Target(string path)
     {
         if (!path.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) || ShellType is null)
@@ -33,7 +33,7 @@ internal static class Shortcuts
     }
 }
 
-/// <summary>What a leftover scan looks at: program and data folders, Start Menu shortcuts, SOFTWARE keys, services and tasks.</summary>
+/// <summary>Program and data folders, Start Menu shortcuts, SOFTWARE keys, services and tasks.</summary>
 public sealed class WindowsLeftoverSnapshotSource(IUninstallRegistrySource registry, InstalledAppsService inventory) : ILeftoverSnapshotSource
 {
     private static readonly EnumerationOptions Deep = new() { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint };
@@ -108,7 +108,7 @@ public sealed class WindowsLeftoverSnapshotSource(IUninstallRegistrySource regis
     }
 }
 
-/// <summary>Files and folders go to the Recycle Bin, registry keys are deleted; protected items, services and tasks are refused.</summary>
+/// <summary>Files and folders to the Recycle Bin, registry keys deleted; Protected items, services and tasks refused.</summary>
 public sealed class WindowsLeftoverRemover : ILeftoverRemover
 {
     public OperationResult Remove(LeftoverCandidate candidate)
@@ -139,8 +139,7 @@ public sealed class WindowsLeftoverRemover : ILeftoverRemover
 
             return new OperationResult(true, $"{candidate.DisplayPath} removed.");
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException
-            or ArgumentException or OperationCanceledException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException or OperationCanceledException)
         {
             return new OperationResult(false, $"{candidate.DisplayPath} was not removed: {e.Message}");
         }

@@ -45,15 +45,13 @@ public sealed class PowerShellRestorePointCreator : IRestorePointCreator
 public sealed class AppxPackagesSource : IWindowsAppsSource
 {
     private const string List =
-        "ConvertTo-Json -Compress -InputObject @(Get-AppxPackage | Select-Object PackageFullName, Name, Publisher, Version, " +
-        "IsFramework, NonRemovable, @{n='SignatureKind';e={[string]$_.SignatureKind}})";
+        "ConvertTo-Json -Compress -InputObject @(Get-AppxPackage | Select-Object @{n='FullName';e={$_.PackageFullName}}, Name, Publisher, " +
+        "Version, IsFramework, @{n='IsNonRemovable';e={$_.NonRemovable}}, @{n='SignatureKind';e={[string]$_.SignatureKind}})";
 
     public IReadOnlyList<WindowsPackageSnapshot> Enumerate()
     {
         var (success, output, _) = PowerShell.RunAsync(List).GetAwaiter().GetResult();
-        var packages = success ? JsonSerializer.Deserialize<List<Package>>(output, JsonSerializerOptions.Web) : null;
-        return [.. (packages ?? []).Select(p => new WindowsPackageSnapshot(p.PackageFullName, p.Name, p.Publisher, p.Version,
-            p.IsFramework, p.NonRemovable, p.SignatureKind ?? ""))];
+        return (success ? JsonSerializer.Deserialize<List<WindowsPackageSnapshot>>(output, JsonSerializerOptions.Web) : null) ?? [];
     }
 
     public async Task<WindowsPackageRemovalResult> RemoveAsync(string packageFullName, CancellationToken cancellationToken = default)
@@ -61,6 +59,4 @@ public sealed class AppxPackagesSource : IWindowsAppsSource
         var (success, _, error) = await PowerShell.RunAsync($"Remove-AppxPackage -Package {PowerShell.Quote(packageFullName)} -ErrorAction Stop", cancellationToken);
         return new WindowsPackageRemovalResult(success, success ? null : error);
     }
-
-    private sealed record Package(string PackageFullName, string Name, string Publisher, string Version, bool IsFramework, bool NonRemovable, string? SignatureKind);
 }

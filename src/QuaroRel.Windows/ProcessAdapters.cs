@@ -41,10 +41,7 @@ internal sealed class ProcessHandle(Process process, DateTime started) : IUninst
     public Task WaitForExitAsync(CancellationToken cancellationToken) => process.WaitForExitAsync(cancellationToken);
 }
 
-/// <summary>
-/// Waits, for at most half an hour, for what uninstallers hand their work to: copies of themselves
-/// run from the temp folder (Au_, Un_, _iu…) and msiexec clients, started after the uninstaller.
-/// </summary>
+/// <summary>Waits, half an hour at most, for the uninstaller's temp copies (Au_, Un_, _iu…) and msiexec clients.</summary>
 public sealed class RelatedProcessWaiter : IRelatedProcessWaiter
 {
     public async Task WaitAsync(IUninstallProcessHandle process, UninstallCommand command, CancellationToken cancellationToken)

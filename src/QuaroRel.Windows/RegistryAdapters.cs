@@ -5,7 +5,7 @@ using QuaroRel.Services;
 
 namespace QuaroRel.Platform;
 
-/// <summary>The registry's hives as the app names them; the 64-bit view reaches 32-bit keys through WOW6432Node.</summary>
+// The 64-bit view, which reaches 32-bit keys through WOW6432Node.
 internal static class Hives
 {
     public static RegistryKey Open(string name) =>

@@ -70,11 +70,11 @@ public sealed class RegistryStartupAppsSource : IStartupAppsSource
             }
 
             key.SetValue(parts[2], value, RegistryValueKind.Binary);
-            return new OperationResult(true, $"{parts[2]} {(enabled ? "enabled" : "disabled")}; it takes effect at the next sign-in.");
+            return new OperationResult(true, $"{parts[2]} {(enabled ? "enabled" : "disabled")}.");
         }
         catch (Exception e) when (e is UnauthorizedAccessException or SecurityException or IOException)
         {
-            return new OperationResult(false, $"{parts[2]} was not changed (all-users entries need administrator rights): {e.Message}");
+            return new OperationResult(false, $"{parts[2]} was not changed: {e.Message}");
         }
     }
 

@@ -8,83 +8,63 @@ internal sealed class FakeMachine : IUninstallRegistrySource, IUninstallCommandP
     IRelatedProcessWaiter, IPendingRebootDetector, ISystemProtectionProbe, IRestorePointCreator, IWindowsAppsSource, IStartupAppsSource,
     ILeftoverSnapshotSource, ILeftoverRemover, IUserPrompt, IShellLauncher
 {
+    public List<UninstallRegistryEntry> Registry { get; } = [];
+    public HashSet<string> Files { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public List<WindowsPackageSnapshot> Packages { get; } = [];
+    public List<StartupRegistration> Startup { get; } = [];
     public LeftoverSnapshot Snapshot { get; set; } = new();
     public List<LeftoverCandidate> Removed { get; } = [];
     public List<string> Opened { get; } = [];
-
-    public List<WindowsPackageSnapshot> Packages { get; } = [];
-    public List<StartupRegistration> Startup { get; } = [];
-
-    public List<UninstallRegistryEntry> Registry { get; } = [];
-    public HashSet<string> Files { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public List<UninstallCommand> Launched { get; } = [];
     public bool Elevated { get; set; } = true;
     public bool ProtectionOn { get; set; } = true;
     public string? RestorePointError { get; set; }
-    public List<string> RestorePoints { get; } = [];
-    public List<UninstallCommand> Launched { get; } = [];
+    public int RestorePoints { get; private set; }
     public string? LaunchError { get; set; }
     public int ExitCode { get; set; }
-    /// <summary>What the uninstaller does to the registry: by default it removes its own entry.</summary>
     public bool UninstallerRemovesEntry { get; set; } = true;
 
     public static UninstallRegistryEntry Entry(string key, params (string Name, object? Value)[] values) =>
         new("HKLM", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", key, values.ToDictionary(v => v.Name, v => v.Value));
 
-    /// <summary>A program with an existing uninstaller in its own folder.</summary>
-    public UninstallRegistryEntry AddProgram(string key, string name)
+    public void AddProgram(string key, string name)
     {
         var exe = $@"C:\Program Files\{name}\uninstall.exe";
         Files.Add(exe);
-        var entry = Entry(key, ("DisplayName", name), ("Publisher", "Acme Labs"), ("DisplayVersion", "1.0"),
-            ("InstallLocation", $@"C:\Program Files\{name}"), ("UninstallString", $"\"{exe}\" /S"));
-        Registry.Add(entry);
-        return entry;
+        Registry.Add(Entry(key, ("DisplayName", name), ("Publisher", "Acme Labs"), ("DisplayVersion", "1.0"),
+            ("InstallLocation", $@"C:\Program Files\{name}"), ("UninstallString", $"\"{exe}\" /S")));
     }
 
     public IReadOnlyList<UninstallRegistryEntry> Enumerate() => Registry.ToList();
-
     public bool FileExists(string path) => Files.Contains(path);
+    public Task WaitAsync(IUninstallProcessHandle process, UninstallCommand command, CancellationToken cancellationToken) => Task.CompletedTask;
+    public bool HasPendingFileRenameOperations() => false;
+    public SystemProtectionState Detect() => new(ProtectionOn);
+    public bool IsProcessElevated() => Elevated;
+    public LeftoverSnapshot Capture(LeftoverScanRequest request) => Snapshot;
+    public bool Confirm(string title, string message, bool danger = false) => true;
+    public void Inform(string title, string message) { }
+    public void Open(string target) => Opened.Add(target);
+    IReadOnlyList<WindowsPackageSnapshot> IWindowsAppsSource.Enumerate() => Packages.ToList();
+    IReadOnlyList<StartupRegistration> IStartupAppsSource.Enumerate() => Startup.ToList();
 
     public UninstallProcessLaunchResult Launch(UninstallCommand command)
     {
-        if (LaunchError is not null)
-        {
-            return new UninstallProcessLaunchResult(false, null, LaunchError);
-        }
-
         Launched.Add(command);
-        return new UninstallProcessLaunchResult(true, new Process(this, command));
+        return new UninstallProcessLaunchResult(LaunchError is null, LaunchError is null ? new Process(this, command) : null, LaunchError);
     }
 
-    public Task WaitAsync(IUninstallProcessHandle process, UninstallCommand command, CancellationToken cancellationToken) => Task.CompletedTask;
-
-    public bool HasPendingFileRenameOperations() => false;
-
-    public SystemProtectionState Detect() => new(ProtectionOn);
-
-    public bool IsProcessElevated() => Elevated;
-
-    public RestorePointCreationResult Create(string description)
-    {
-        RestorePoints.Add(description);
-        return new RestorePointCreationResult(RestorePointError is null, RestorePointError);
-    }
-
-    IReadOnlyList<WindowsPackageSnapshot> IWindowsAppsSource.Enumerate() => Packages.ToList();
+    public RestorePointCreationResult Create(string description) => new(++RestorePoints > 0 && RestorePointError is null, RestorePointError);
 
     public Task<WindowsPackageRemovalResult> RemoveAsync(string packageFullName, CancellationToken cancellationToken = default) =>
         Task.FromResult(new WindowsPackageRemovalResult(Packages.RemoveAll(p => p.FullName == packageFullName) == 1));
-
-    IReadOnlyList<StartupRegistration> IStartupAppsSource.Enumerate() => Startup.ToList();
 
     public OperationResult SetEnabled(string id, bool enabled)
     {
         var index = Startup.FindIndex(s => s.Id == id);
         Startup[index] = Startup[index] with { IsEnabled = enabled };
-        return new OperationResult(true, enabled ? "Enabled." : "Disabled.");
+        return new OperationResult(true, "Changed.");
     }
-
-    public LeftoverSnapshot Capture(LeftoverScanRequest request) => Snapshot;
 
     public OperationResult Remove(LeftoverCandidate candidate)
     {
@@ -92,12 +72,7 @@ internal sealed class FakeMachine : IUninstallRegistrySource, IUninstallCommandP
         return new OperationResult(true, "Removed.");
     }
 
-    public bool Confirm(string title, string message, bool danger = false) => true;
-
-    public void Inform(string title, string message) { }
-
-    public void Open(string target) => Opened.Add(target);
-
+    // Unless told otherwise, the uninstaller removes its program's entry before it exits.
     private sealed class Process(FakeMachine machine, UninstallCommand command) : IUninstallProcessHandle
     {
         public int Id => 42;
@@ -105,10 +80,9 @@ internal sealed class FakeMachine : IUninstallRegistrySource, IUninstallCommandP
 
         public Task WaitForExitAsync(CancellationToken cancellationToken)
         {
-            cancellationToken.ThrowIfCancellationRequested();
             if (machine.UninstallerRemovesEntry)
             {
-                machine.Registry.RemoveAll(e => command.FileName.Contains(e.Values["DisplayName"]!.ToString()!));
+                machine.Registry.RemoveAll(e => command.FileName.Contains($"{e.Values["DisplayName"]}"));
             }
 
             ExitCode = machine.ExitCode;

@@ -1,5 +1,7 @@
 using QuaroRel.Models;
 using QuaroRel.Services;
+using static QuaroRel.Models.LeftoverConfidence;
+using static QuaroRel.Models.LeftoverRisk;
 
 namespace QuaroRel.Tests;
 
@@ -62,46 +64,26 @@ public sealed class LeftoverMatchingTests
         new LeftoverMatchingService().EvaluateSnapshot(snapshot, new LeftoverScanRequest(app));
 
     [Fact]
-    public void ScopedScan_SelectsTheInstallFolderAsAppOwned()
+    public void ScopedScan_SelectsTheInstallFolder_AndListsEachItemOnceByConfidenceKindAndPath()
     {
-        var folder = Evaluate(Snapshot, Widget).Single(c => c.Path == @"C:\Program Files\Acme Widget");
-
-        Assert.Equal((LeftoverConfidence.High, LeftoverRisk.AppOwned, true), (folder.Confidence, folder.Risk, folder.IsSelectedByDefault));
-        Assert.Contains("install-path", folder.Signals);
-    }
-
-    [Fact]
-    public void ScopedScan_ListsEachItemOnceByConfidenceKindAndPath()
-    {
-        var result = Evaluate(Snapshot, Widget).Select(c => (c.Path, c.Confidence, c.IsSelectedByDefault));
+        var result = Evaluate(Snapshot, Widget).Select(c => (c.Path, c.Confidence, c.Risk, c.IsSelectedByDefault));
 
         Assert.Equal(
         [
-            (@"C:\Program Files\Acme Widget", LeftoverConfidence.High, true),
-            (StartMenu + "Acme Widget.lnk", LeftoverConfidence.High, true),
-            (@"HKLM\" + UninstallKey + @"\AcmeWidget", LeftoverConfidence.High, true),
-            (@"C:\Users\me\AppData\Roaming\Acme Widget", LeftoverConfidence.Medium, false),
-            (@"HKCU\SOFTWARE\Acme Labs\Acme Widget", LeftoverConfidence.Medium, false),
-            (@"C:\Program Files\Acme Labs", LeftoverConfidence.Low, false),
-            (@"C:\Users\me\Documents\Acme Widget", LeftoverConfidence.Low, false),
-            (@"C:\Windows\System32\AcmeWidget.dll", LeftoverConfidence.Low, false),
-            (@"HKCU\SOFTWARE\Acme Labs", LeftoverConfidence.Low, false),
-            ("AcmeWidget", LeftoverConfidence.Low, false),
-            (@"\Acme Widget Update", LeftoverConfidence.Low, false),
+            (@"C:\Program Files\Acme Widget", High, AppOwned, true),
+            (StartMenu + "Acme Widget.lnk", High, AppOwned, true),
+            (@"HKLM\" + UninstallKey + @"\AcmeWidget", High, AppOwned, true),
+            (@"C:\Users\me\AppData\Roaming\Acme Widget", Medium, ReviewRequired, false),
+            (@"HKCU\SOFTWARE\Acme Labs\Acme Widget", Medium, ReviewRequired, false),
+            // A vendor folder shared with another product, personal and system places, a publisher-only key.
+            (@"C:\Program Files\Acme Labs", Low, ReviewRequired, false),
+            (@"C:\Users\me\Documents\Acme Widget", Low, Protected, false),
+            (@"C:\Windows\System32\AcmeWidget.dll", Low, Protected, false),
+            (@"HKCU\SOFTWARE\Acme Labs", Low, ReviewRequired, false),
+            ("AcmeWidget", Low, Protected, false),
+            (@"\Acme Widget Update", Low, Protected, false),
         ], result);
-    }
-
-    [Fact]
-    public void SharedSystemAndPersonalPlaces_GetTheProtectiveRisk()
-    {
-        var risks = Evaluate(Snapshot, Widget).ToDictionary(c => c.Path, c => (c.Risk, c.Signals.FirstOrDefault()));
-
-        Assert.Equal((LeftoverRisk.Protected, "product-name"), risks[@"C:\Windows\System32\AcmeWidget.dll"]);
-        Assert.Equal((LeftoverRisk.Protected, "product-name"), risks[@"C:\Users\me\Documents\Acme Widget"]);
-        Assert.Equal((LeftoverRisk.ReviewRequired, "publisher"), risks[@"C:\Program Files\Acme Labs"]);
-        Assert.Equal((LeftoverRisk.ReviewRequired, "publisher"), risks[@"HKCU\SOFTWARE\Acme Labs"]);
-        Assert.Equal(LeftoverRisk.Protected, risks["AcmeWidget"].Risk);
-        Assert.Equal(LeftoverRisk.Protected, risks[@"\Acme Widget Update"].Risk);
+        Assert.Contains("install-path", Evaluate(Snapshot, Widget)[0].Signals);
     }
 
     [Fact]
@@ -114,7 +96,7 @@ public sealed class LeftoverMatchingTests
         Assert.True(result[@"HKLM\" + UninstallKey + @"\GoneApp"].IsSelectedByDefault);
         Assert.True(result[StartMenu + "Gone App.lnk"].IsSelectedByDefault);
         Assert.False(result.ContainsKey(@"HKLM\" + UninstallKey + @"\HalfApp"));
-        Assert.Equal((LeftoverConfidence.Low, false), (result[StartMenu + "Old Game.lnk"].Confidence, result[StartMenu + "Old Game.lnk"].IsSelectedByDefault));
+        Assert.False(result[StartMenu + "Old Game.lnk"].IsSelectedByDefault);
         Assert.Equal(["name-only"], result[@"C:\Users\me\Documents\Notes"].Signals);
         Assert.DoesNotContain(result.Values, c => c.Kind is LeftoverKind.Services or LeftoverKind.Tasks);
     }

@@ -4,21 +4,19 @@ using QuaroRel.Services;
 
 namespace QuaroRel.Tests;
 
-/// <summary>The activation server and update feed: answers with a status and body, or refuses the connection.</summary>
-internal sealed class FakeServer(HttpStatusCode status, string body = "{}") : HttpMessageHandler
+/// <summary>The activation server and update feed: answers with a status and body, or, with no body, refuses the connection.</summary>
+internal sealed class FakeServer(HttpStatusCode status, string? body) : HttpMessageHandler
 {
     public int Calls { get; private set; }
-    public bool Unreachable { get; init; }
 
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         Calls++;
-        return Unreachable
+        return body is null
             ? throw new HttpRequestException("Connection refused")
             : Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
     }
 
-    /// <summary>What the vendor's server answers for any key the tests know.</summary>
     public static FakeServer RefusesEveryKey() => new(HttpStatusCode.Forbidden, """{"status":"invalid"}""");
 }
 
@@ -82,11 +80,11 @@ public sealed class ServicesTests
     [Theory]
     [InlineData("""{"version":"1.3.0"}""", false, true)]
     [InlineData("""{"version":"1.2.0"}""", false, false)]
-    [InlineData("", true, false)]
-    public async Task UpdateCheck_ComparesTheFeedWithTheRunningVersion(string body, bool unreachable, bool available)
+    [InlineData(null, true, false)]
+    public async Task UpdateCheck_ComparesTheFeedWithTheRunningVersion(string? body, bool unreachable, bool available)
     {
-        var license = new LicenseService(new HttpClient(FakeServer.RefusesEveryKey()), new Uri("https://vendor.example/activate"), Settings());
-        var http = new HttpClient(new FakeServer(HttpStatusCode.OK, body) { Unreachable = unreachable });
+        var license = new LicenseService(new HttpClient(), new Uri("http://localhost/"), Settings());
+        var http = new HttpClient(new FakeServer(HttpStatusCode.OK, body));
 
         var result = await new UpdateCheckService(http, new Uri("https://vendor.example/feed.json"), new Version(1, 2, 0), license, new LicensePromptCoordinator()).CheckAsync();
 

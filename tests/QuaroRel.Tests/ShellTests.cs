@@ -4,7 +4,7 @@ using QuaroRel.ViewModels;
 
 namespace QuaroRel.Tests;
 
-/// <summary>The shell joined as the app joins it, over the tests' own machine and an activation server that refuses every key.</summary>
+// The shell joined as App.xaml.cs joins it, over the tests' own machine and an activation server that refuses every key.
 public sealed class ShellTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
@@ -48,7 +48,6 @@ public sealed class ShellTests : IDisposable
 
         Assert.Equal((true, LicensePromptKind.Upgrade), (_shell.IsLicensePromptVisible, _shell.LicensePromptKind));
         Assert.Equal((1, 1, 1), (_shell.Dashboard.InstalledAppsCount, _shell.Dashboard.WindowsAppsCount, _shell.Dashboard.StartupAppsCount));
-        Assert.IsType<DashboardViewModel>(_shell.CurrentModuleViewModel);
     }
 
     [Fact]

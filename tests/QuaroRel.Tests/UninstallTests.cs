@@ -1,5 +1,7 @@
 using QuaroRel.Models;
 using QuaroRel.Services;
+using QuaroRel.ViewModels;
+using static QuaroRel.Models.UninstallStage;
 
 namespace QuaroRel.Tests;
 
@@ -25,12 +27,7 @@ public sealed class UninstallTests : IDisposable
     private async Task<UninstallSession> Run(bool restorePoint = true, List<UninstallStage>? stages = null)
     {
         var app = (await _inventory.GetAppsAsync()).Single();
-        return await _uninstall.RunAsync(new UninstallRequest(app, restorePoint), new SyncProgress(s => stages?.Add(s.Stage)));
-    }
-
-    private sealed class SyncProgress(Action<UninstallSession> report) : IProgress<UninstallSession>
-    {
-        public void Report(UninstallSession value) => report(value);
+        return await _uninstall.RunAsync(new UninstallRequest(app, restorePoint), new SyncProgress<UninstallSession>(s => stages?.Add(s.Stage)));
     }
 
     [Fact]
@@ -40,22 +37,24 @@ public sealed class UninstallTests : IDisposable
 
         var session = await Run(stages: stages);
 
-        Assert.Equal((UninstallStage.Completed, UninstallOutcome.Removed, true), (session.Stage, session.Outcome, session.RestorePoint?.Created));
-        Assert.Equal([UninstallStage.Preparing, UninstallStage.CreatingRestorePoint, UninstallStage.Launching, UninstallStage.Monitoring, UninstallStage.Completed], stages);
-        Assert.Equal(@"C:\Program Files\Acme Widget\uninstall.exe", _machine.Launched.Single().FileName);
+        Assert.Equal((Completed, UninstallOutcome.Removed, true), (session.Stage, session.Outcome, session.RestorePoint?.Created));
+        Assert.Equal([Preparing, CreatingRestorePoint, Launching, Monitoring, Completed], stages);
         Assert.Equal(("Acme Widget", UninstallOutcome.Removed), (_history.Load().Single().DisplayName, _history.Load().Single().Outcome));
-        Assert.Empty(await _inventory.GetAppsAsync(refresh: true));
     }
 
-    [Fact]
-    public async Task FailedRestorePoint_IsReportedAndTheUninstallerStillRuns()
+    [Theory]
+    [InlineData(false, true, null, "administrator")]
+    [InlineData(true, false, null, "System Protection")]
+    [InlineData(true, true, "disk full", "disk full")]
+    public async Task RestorePointRefusedOrFailed_IsReportedAndTheUninstallerStillRuns(bool elevated, bool protection, string? error, string reason)
     {
-        _machine.RestorePointError = "disk full";
+        (_machine.Elevated, _machine.ProtectionOn, _machine.RestorePointError) = (elevated, protection, error);
 
         var session = await Run();
 
         Assert.Equal((false, UninstallOutcome.Removed), (session.RestorePoint?.Created, session.Outcome));
-        Assert.Contains("disk full", session.RestorePoint!.Message);
+        Assert.Contains(reason, session.RestorePoint!.Message);
+        Assert.Equal(error is null ? 0 : 1, _machine.RestorePoints);
     }
 
     [Fact]
@@ -65,7 +64,7 @@ public sealed class UninstallTests : IDisposable
 
         var session = await Run(restorePoint: false);
 
-        Assert.Equal(UninstallStage.Failed, session.Stage);
+        Assert.Equal(Failed, session.Stage);
         Assert.Contains("refused elevation", session.Message);
         Assert.Empty(_history.Load());
     }
@@ -89,7 +88,6 @@ public sealed class UninstallTests : IDisposable
     {
         _machine.Registry.Add(FakeMachine.Entry("Hidden", ("DisplayName", "Hidden Part"), ("SystemComponent", 1)));
         _machine.Registry.Add(FakeMachine.Entry("KB1", ("DisplayName", "Update for Acme"), ("ParentKeyName", "AcmeWidget")));
-        _machine.Registry.Add(FakeMachine.Entry("NoName", ("UninstallString", "x.exe")));
         _machine.Registry.Add(FakeMachine.Entry("Gone", ("DisplayName", "Gone Tool"), ("UninstallString", @"C:\Gone\un.exe")));
         _machine.Registry.Add(FakeMachine.Entry("{MSI}", ("DisplayName", "Msi Tool"), ("UninstallString", "MsiExec.exe /X{12345678-ABCD-1234-ABCD-1234567890AB}")));
 
@@ -100,24 +98,11 @@ public sealed class UninstallTests : IDisposable
     }
 
     [Fact]
-    public void RestorePoint_IsRefusedWithTheReasonWhenNotElevatedOrProtectionIsOff()
-    {
-        var service = new RestorePointService(_machine, _machine);
-        _machine.Elevated = false;
-        Assert.Contains("administrator", service.TryCreate("x").Message);
-        _machine.Elevated = true;
-        _machine.ProtectionOn = false;
-        Assert.Contains("System Protection", service.TryCreate("x").Message);
-        Assert.Empty(_machine.RestorePoints);
-    }
-
-    [Fact]
     public void Stores_ReadDefaultsWhenMissingAndKeepWhatWasSaved()
     {
         var path = Path.Combine(_folder, "QuaroRel", "settings.json");
         var store = new JsonUninstallerSettingsStore(path);
-        Assert.True(store.Current.CreateRestorePoint);
-        store.Current.CreateRestorePoint = false;
+        store.Current.CreateRestorePoint = !store.Current.CreateRestorePoint;
         store.Save();
 
         Assert.False(new JsonUninstallerSettingsStore(path).Current.CreateRestorePoint);

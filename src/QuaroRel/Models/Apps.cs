@@ -6,15 +6,8 @@ namespace QuaroRel.Models;
 public sealed record StartupRegistration(string Id, string Name, string Command, string Location, bool IsEnabled);
 
 /// <summary>A startup registration with what was found on disk for its command.</summary>
-public sealed record StartupEntry
+public sealed record StartupEntry(string Id, string Name, string Command, string Location, bool IsEnabled, string? TargetPath, bool TargetExists)
 {
-    public required string Id { get; init; }
-    public required string Name { get; init; }
-    public required string Command { get; init; }
-    public required string Location { get; init; }
-    public bool IsEnabled { get; init; }
-    public string? TargetPath { get; init; }
-    public bool TargetExists { get; init; }
     public bool IsBroken => !TargetExists;
 }
 

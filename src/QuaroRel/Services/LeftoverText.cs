@@ -3,18 +3,6 @@ namespace QuaroRel.Services;
 /// <summary>Display text for leftover sizes.</summary>
 public static class LeftoverText
 {
-    private static readonly string[] Units = ["B", "KB", "MB", "GB", "TB"];
-
-    public static string FormatBytes(long bytes)
-    {
-        double value = Math.Max(bytes, 0);
-        var unit = 0;
-        while (value >= 1024 && unit < Units.Length - 1)
-        {
-            value /= 1024;
-            unit++;
-        }
-
-        return unit == 0 ? $"{value:0} B" : $"{value:0.#} {Units[unit]}";
-    }
+    public static string FormatBytes(long bytes) =>
+        bytes < 1024 ? $"{bytes} B" : bytes < 1 << 20 ? $"{bytes / 1024.0:0.#} KB" : bytes < 1 << 30 ? $"{bytes / 1048576.0:0.#} MB" : $"{bytes / 1073741824.0:0.#} GB";
 }

@@ -13,7 +13,7 @@ public sealed class RestorePointService(ISystemProtectionProbe probe, IRestorePo
     {
         if (!probe.IsProcessElevated())
         {
-            return new RestorePointResult(false, "No restore point: creating one needs QuaroRel to run as administrator.");
+            return new RestorePointResult(false, "No restore point: it needs administrator rights.");
         }
 
         if (!probe.Detect().IsEnabled)

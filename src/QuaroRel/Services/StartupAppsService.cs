@@ -31,15 +31,7 @@ public sealed class StartupAppsService(IStartupAppsSource source, IUninstallComm
     private StartupEntry Classify(StartupRegistration registration)
     {
         var target = UninstallCommandParser.TryParse(registration.Command, out var command) ? command.FileName : null;
-        return new StartupEntry
-        {
-            Id = registration.Id,
-            Name = registration.Name,
-            Command = registration.Command,
-            Location = registration.Location,
-            IsEnabled = registration.IsEnabled,
-            TargetPath = target,
-            TargetExists = target is not null && probe.FileExists(target)
-        };
+        return new StartupEntry(registration.Id, registration.Name, registration.Command, registration.Location, registration.IsEnabled,
+            target, target is not null && probe.FileExists(target));
     }
 }

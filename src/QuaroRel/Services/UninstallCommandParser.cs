@@ -5,7 +5,7 @@ using QuaroRel.Models;
 namespace QuaroRel.Services;
 
 /// <summary>Splits a registry UninstallString into the program to run and its arguments.</summary>
-public static partial class UninstallCommandParser
+public static class UninstallCommandParser
 {
     public static bool TryParse(string? text, [NotNullWhen(true)] out UninstallCommand? command)
     {
@@ -16,7 +16,7 @@ public static partial class UninstallCommandParser
             return false;
         }
 
-        var msi = MsiPattern().Match(value);
+        var msi = Regex.Match(value, @"^""?[^""]*msiexec(\.exe)?""?\s.*?/[XI]\s*(?<code>\{[0-9A-F-]{36}\})", RegexOptions.IgnoreCase);
         if (msi.Success)
         {
             // Whatever the record asks (/I opens the maintenance UI), removal always runs /X.
@@ -50,7 +50,4 @@ public static partial class UninstallCommandParser
         command = new UninstallCommand(file, arguments.Trim(), IsMsi: false);
         return true;
     }
-
-    [GeneratedRegex(@"^""?[^""]*msiexec(\.exe)?""?\s.*?/[XI]\s*(?<code>\{[0-9A-F-]{36}\})", RegexOptions.IgnoreCase)]
-    private static partial Regex MsiPattern();
 }

@@ -43,7 +43,7 @@ public sealed partial class LeftoverScannerViewModel(
         }
 
         var request = new LeftoverScanRequest(Scope);
-        Status = Scope is null ? "Scanning for leftovers of removed programs…" : $"Scanning for leftovers of {Scope.DisplayName}…";
+        Status = "Scanning…";
         var snapshot = await Task.Run(() => source.Capture(request));
         Items = [.. matcher.EvaluateSnapshot(snapshot, request).Select(c => new LeftoverItem(c))];
         Status = $"{Items.Count} possible leftovers; {Items.Count(i => i.IsSelected)} selected.";

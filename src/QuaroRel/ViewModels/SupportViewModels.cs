@@ -22,7 +22,7 @@ public sealed partial class UninstallHistoryViewModel(UninstallHistoryStore stor
     [RelayCommand] private void ManageLicense() => ManageLicenseRequested?.Invoke();
 }
 
-public sealed record WindowsTool(string Name, string Description, string Target);
+public sealed record WindowsTool(string Name, string Target);
 
 /// <summary>Windows' own tools for what this app does not do itself.</summary>
 public sealed partial class ToolsViewModel(IShellLauncher launcher) : ObservableObject
@@ -31,11 +31,11 @@ public sealed partial class ToolsViewModel(IShellLauncher launcher) : Observable
 
     public IReadOnlyList<WindowsTool> Tools { get; } =
     [
-        new("Programs and Features", "The classic list of installed programs", "appwiz.cpl"),
-        new("Apps settings", "Installed apps in Windows Settings", "ms-settings:appsfeatures"),
-        new("Startup settings", "Startup apps in Windows Settings", "ms-settings:startupapps"),
-        new("System Protection", "Restore points and their drives", "SystemPropertiesProtection.exe"),
-        new("Disk Cleanup", "Temporary and system files", "cleanmgr.exe"),
+        new("Programs and Features", "appwiz.cpl"),
+        new("Apps settings", "ms-settings:appsfeatures"),
+        new("Startup settings", "ms-settings:startupapps"),
+        new("System Protection", "SystemPropertiesProtection.exe"),
+        new("Disk Cleanup", "cleanmgr.exe"),
     ];
 
     [RelayCommand] private void Open(WindowsTool tool) => launcher.Open(tool.Target);
