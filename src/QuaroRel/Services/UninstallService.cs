@@ -33,7 +33,7 @@ public sealed class UninstallService(
         if (request.CreateRestorePoint)
         {
             Report(session with { Stage = UninstallStage.CreatingRestorePoint, Message = "Creating a restore point." });
-            session = session with { RestorePoint = restorePoints.TryCreate($"Before uninstalling {app.DisplayName}") };
+            session = session with { RestorePoint = await Task.Run(() => restorePoints.TryCreate($"Before uninstalling {app.DisplayName}")) };
         }
 
         Report(session with
