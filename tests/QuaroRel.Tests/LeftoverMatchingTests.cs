@@ -39,6 +39,7 @@ public sealed class LeftoverMatchingTests
             new(@"C:\Windows\System32\AcmeWidget.dll", false, 100, []),
             Dir(@"C:\Users\me\AppData\Roaming\Acme Widget"),
             Dir(@"C:\Program Files\Acme Labs", "Acme Widget", "Other Tool"),
+            Dir(@"D:\Half App"),
         ],
         Shortcuts =
         [
@@ -96,6 +97,7 @@ public sealed class LeftoverMatchingTests
         Assert.True(result[@"HKLM\" + UninstallKey + @"\GoneApp"].IsSelectedByDefault);
         Assert.True(result[StartMenu + "Gone App.lnk"].IsSelectedByDefault);
         Assert.False(result.ContainsKey(@"HKLM\" + UninstallKey + @"\HalfApp"));
+        Assert.True(result[@"D:\Half App"].IsSelectedByDefault);
         Assert.False(result[StartMenu + "Old Game.lnk"].IsSelectedByDefault);
         Assert.Equal(["name-only"], result[@"C:\Users\me\Documents\Notes"].Signals);
         Assert.DoesNotContain(result.Values, c => c.Kind is LeftoverKind.Services or LeftoverKind.Tasks);

@@ -179,8 +179,8 @@ public sealed class LeftoverMatchingService : ILeftoverMatchingService
             || LeftoverPathSafety.NameMatchesPath(path, context.Target?.ProductName)
             || LeftoverPathSafety.NameMatchesPath(shortcut.TargetPath, context.Target?.ProductName);
         // Orphan names come from uninstall records whose product key is not among the installed
-        // apps. A shortcut named after one is selected even in an unscoped scan.
-        var orphanUninstallMatch = context.OrphanProductNames.Any(name => LeftoverPathSafety.NameMatchesText(shortcut.Name, name));
+        // apps. A shortcut named after one is selected in an unscoped scan only: nothing ties it to a target.
+        var orphanUninstallMatch = !context.IsScoped && context.OrphanProductNames.Any(name => LeftoverPathSafety.NameMatchesText(shortcut.Name, name));
 
         if (fullNameMatch)
         {
@@ -402,7 +402,7 @@ public sealed class LeftoverMatchingService : ILeftoverMatchingService
         // yields both "install-path" and "uninstall-metadata".
         if (context.Target == null)
         {
-            if (context.OrphanInstallLocations.Any(loc => LeftoverPathSafety.IsUnder(path, loc)))
+            if (context.OrphanInstallLocations.Any(loc => LeftoverPathSafety.IsUnder(path, loc) || LeftoverPathSafety.PathsEqual(path, loc)))
             {
                 signals.Add("install-path");
                 signals.Add("uninstall-metadata");
